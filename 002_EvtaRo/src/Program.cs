@@ -1,0 +1,70 @@
+using EvtaRo.Helpers;
+using EvtaRo.Models;
+using EvtaRo.Services;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Serilog;
+using Serilog.Settings.Configuration;
+
+namespace EvtaRo
+{
+    internal class Program
+    {
+        public static MainForm Form { get; private set; }
+
+        [STAThread]
+        private static void Main()
+        {
+            Environment.CurrentDirectory = AppContext.BaseDirectory;
+
+            using var webHost = CreateHostBuilder()
+                .UseSerilog((context, configuration) =>
+                {
+                    configuration.ReadFrom.Configuration(context.Configuration);
+                })
+                .Build();
+            webHost.StartAsync().GetAwaiter().GetResult();
+            try
+            {
+                Application.SetHighDpiMode(HighDpiMode.SystemAware);
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+
+                var address = webHost.Services.GetService<Microsoft.AspNetCore.Hosting.Server.IServer>()?
+                    .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()?
+                    .Addresses.FirstOrDefault();
+                if (address != null)
+                {
+                    int port = int.Parse(address.Split(':').Last());
+                    Form = webHost.Services.GetRequiredService<MainForm>();
+                    Form.ConfigurePrimary(port);
+                    Application.Run(Form);
+                }
+            }
+            finally
+            {
+                webHost.StopAsync().GetAwaiter().GetResult();
+            }
+        }
+
+        private static int FreeTcpPort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static IHostBuilder CreateHostBuilder() =>
+            Host.CreateDefaultBuilder()
+                .ConfigureWebHostDefaults(webBuilder =>
+                {
+                    webBuilder.UseStartup<Startup>();
+                    webBuilder.ConfigureKestrel(options => options.ListenLocalhost(FreeTcpPort()));
+                });
+    }
+}

@@ -1,0 +1,9 @@
+namespace EvtaRo.Services;
+
+/// <summary>
+/// Reads the current ID token asynchronously.
+/// </summary>
+public interface IJwtService
+{
+    Task<string> ReadIdToken();
+}
