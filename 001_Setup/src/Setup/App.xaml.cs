@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Setup
+{
+    public partial class App : Application
+    {
+    }
+}
