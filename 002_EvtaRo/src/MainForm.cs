@@ -364,7 +364,7 @@ namespace EvtaRo
             {
                 try
                 {
-                    return Invoke(() => SelectFilesOrFolder(operation, title, folderPath, winFilter, filterIndex));
+                    return (string[])Invoke(() => SelectFilesOrFolder(operation, title, folderPath, winFilter, filterIndex));
                 }
                 catch (ObjectDisposedException)
                 {
@@ -791,6 +791,16 @@ namespace EvtaRo
                 ?? Screen.GetWorkingArea(new Point(10, 10));
 
         private Size NonClientPadding => SizeFromClientSize(Size.Empty);
+
+        // Mono's Windows Forms lacks Control.DeviceDpi; GDI+ gives the same system DPI.
+        private new int DeviceDpi
+        {
+            get
+            {
+                using var graphics = CreateGraphics();
+                return (int)graphics.DpiX;
+            }
+        }
 
         private void RunOnUiThread(Action action)
         {

@@ -29,7 +29,9 @@ namespace EvtaRo
             webHost.StartAsync().GetAwaiter().GetResult();
             try
             {
+#if NETCOREAPP
                 Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
@@ -41,7 +43,14 @@ namespace EvtaRo
                     int port = int.Parse(address.Split(':').Last());
                     Form = webHost.Services.GetRequiredService<MainForm>();
                     Form.ConfigurePrimary(port);
-                    Application.Run(Form);
+                    try
+                    {
+                        Application.Run(Form);
+                    }
+                    // Mono goes on to show the main form after its OnLoad closed it.
+                    catch (ObjectDisposedException) when (Form.IsDisposed)
+                    {
+                    }
                 }
             }
             finally
@@ -59,12 +68,9 @@ namespace EvtaRo
             return port;
         }
 
-        public static IHostBuilder CreateHostBuilder() =>
-            Host.CreateDefaultBuilder()
-                .ConfigureWebHostDefaults(webBuilder =>
-                {
-                    webBuilder.UseStartup<Startup>();
-                    webBuilder.ConfigureKestrel(options => options.ListenLocalhost(FreeTcpPort()));
-                });
+        public static IWebHostBuilder CreateHostBuilder() =>
+            Microsoft.AspNetCore.WebHost.CreateDefaultBuilder()
+                .UseStartup<Startup>()
+                .UseKestrel(options => options.ListenLocalhost(FreeTcpPort()));
     }
 }

@@ -17,10 +17,9 @@ namespace EvtaRo
         // This method gets called by the runtime. Use this method to add services to the container
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddControllers();
+            services.AddMvc();
 
             // Register the Swagger services
-            services.AddEndpointsApiExplorer();
             services.AddSwaggerGen();
 
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
@@ -37,16 +36,13 @@ namespace EvtaRo
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline
-        public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
+        public void Configure(IApplicationBuilder app, Microsoft.AspNetCore.Hosting.IHostingEnvironment env)
         {
-            // routing
-            app.UseRouting();
-
             // global cors policy
             app.UseCors(x => x.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader());
 
             // Configure endpoints for controllers
-            app.UseEndpoints(endpoints => endpoints.MapControllers());
+            app.UseMvc();
 
             // Enable Swagger middleware
             if (env.IsDevelopment())

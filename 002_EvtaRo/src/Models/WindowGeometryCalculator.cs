@@ -16,7 +16,7 @@ public static class WindowGeometryCalculator
 
     /// <param name="requestedOuterDip">A non-positive dimension keeps the minimum size.</param>
     public static Rectangle CalculateBoundsFromOuterSize(Size requestedOuterDip,
-        Rectangle workingArea, int dpi, Size minimumSize, Point? explicitLocation)
+        Rectangle workingArea, int dpi, Size minimumSize, Point? explicitLocation = null)
         => CalculateBounds(requestedOuterDip, workingArea, dpi, Size.Empty, minimumSize, explicitLocation);
 
     /// <summary>

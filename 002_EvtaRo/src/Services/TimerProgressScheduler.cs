@@ -1,3 +1,5 @@
+using Timer = System.Threading.Timer;
+
 namespace EvtaRo.Services;
 
 public sealed class TimerProgressScheduler : IProgressScheduler
