@@ -17,7 +17,7 @@ namespace EvtaRo
         // This method gets called by the runtime. Use this method to add services to the container
         public void ConfigureServices(IServiceCollection services)
         {
-            services.AddMvc();
+            services.AddMvc(options => options.Filters.Add(typeof(FennotraBrowserExceptionsFilter)));
 
             // Register the Swagger services
             services.AddSwaggerGen();

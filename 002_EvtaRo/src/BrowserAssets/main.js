@@ -7,14 +7,16 @@
     }
     var baseUrl = 'http://localhost:' + match[1] + '/api/';
 
-    // GET without a body, POST with a JSON body; an error answer rejects with its message.
+    // GET without a body, POST with a JSON body; answers JSON or text, and an error answer
+    // rejects with its message.
     function call(path, body) {
         var init = body === undefined
             ? { method: 'GET' }
             : { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: JSON.stringify(body) };
         return fetch(baseUrl + path, init).then(function (response) {
             return response.text().then(function (text) {
-                var value = text ? JSON.parse(text) : null;
+                var isJson = (response.headers.get('Content-Type') || '').indexOf('json') >= 0;
+                var value = !text ? null : isJson ? JSON.parse(text) : text;
                 if (!response.ok) {
                     throw new Error(value && value.message);
                 }

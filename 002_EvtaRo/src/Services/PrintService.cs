@@ -17,7 +17,6 @@ public class PrintService(IWinHelper winHelper) : IPrintService
         {
             settings.PrinterName,
             settings.Copies,
-            settings.DefaultPageSettings.Landscape,
             Printers = PrinterSettings.InstalledPrinters.Cast<string>()
         });
     }
