@@ -264,7 +264,10 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         public void RequestWindowClose() => WindowCloseRequested?.Invoke(this, null);
 
-        internal IList<CoreWebView2ContextMenuItem> RequestContextMenu()
+        /// <summary>
+        /// Plays the user's part: a right click; returns the items to show.
+        /// </summary>
+        public IList<CoreWebView2ContextMenuItem> RequestContextMenu()
         {
             var args = new CoreWebView2ContextMenuRequestedEventArgs();
             ContextMenuRequested?.Invoke(this, args);

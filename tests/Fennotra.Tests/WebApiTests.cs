@@ -26,6 +26,8 @@ namespace Fennotra.Tests
     {
         internal static readonly TestEnvironment Environment = new();
 
+        private static TestEnvironment _startupEnvironment;
+
         private sealed class TestStartup(IConfiguration configuration)
         {
             private readonly Startup _startup = new(configuration);
@@ -33,21 +35,32 @@ namespace Fennotra.Tests
             public void ConfigureServices(IServiceCollection services)
             {
                 _startup.ConfigureServices(services);
-                services.AddSingleton<IEnvironmentHelper>(Environment);
+                services.AddSingleton<IEnvironmentHelper>(_startupEnvironment);
             }
 
             public void Configure(IApplicationBuilder app, IHostingEnvironment env) => _startup.Configure(app, env);
         }
 
-        public WebHostFixture()
+        /// <summary>
+        /// Builds and starts the host with the given environment; answers the API's base address.
+        /// </summary>
+        internal static IWebHost Start(TestEnvironment environment, out Uri apiAddress)
         {
-            Host = Program.CreateHostBuilder()
+            _startupEnvironment = environment;
+            var host = Program.CreateHostBuilder()
                 .UseStartup<TestStartup>()
                 .UseSetting(WebHostDefaults.ApplicationKey, typeof(Program).Assembly.GetName().Name)
                 .Build();
-            Host.Start();
-            var address = Host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-            Client = new HttpClient { BaseAddress = new Uri(address.Replace("localhost", "127.0.0.1") + "/api/") };
+            host.Start();
+            var address = host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
+            apiAddress = new Uri(address.Replace("localhost", "127.0.0.1") + "/api/");
+            return host;
+        }
+
+        public WebHostFixture()
+        {
+            Host = Start(Environment, out var apiAddress);
+            Client = new HttpClient { BaseAddress = apiAddress };
         }
 
         public IWebHost Host { get; }
