@@ -30,7 +30,9 @@ namespace Fennotra.Tests
             File.WriteAllText(Path.Combine(_folder, "popup.html"), "<title>Popup</title>");
         }
 
-        private void RunBrowser(Func<MainForm, IServiceProvider, Task> steps)
+        private void RunBrowser(Func<MainForm, IServiceProvider, Task> steps) => UiThread.Run(() => ShowBrowser(steps));
+
+        private bool ShowBrowser(Func<MainForm, IServiceProvider, Task> steps)
         {
             var environment = new TestEnvironment("--path=" + Path.Combine(_folder, "Demo.FennotraApp"), "--width=800", "--height=600");
             environment.SetAccountCodeToUserEnvironmentVariable("FENNOTRA-DEMO");
@@ -53,6 +55,7 @@ namespace Fennotra.Tests
             };
             Application.Run(form);
             failure?.Throw();
+            return true;
         }
 
         private static async Task Until(Func<bool> condition)

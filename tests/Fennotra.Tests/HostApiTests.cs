@@ -54,7 +54,10 @@ namespace Fennotra.Tests
         /// Shows the dialog, types the code and presses OK; an error label that shows is answered
         /// with Cancel.
         /// </summary>
-        private static (DialogResult Result, string ClientId, bool ErrorShown) RunDialog(IHostApiService hostApi, string typed)
+        private static (DialogResult Result, string ClientId, bool ErrorShown) RunDialog(IHostApiService hostApi, string typed) =>
+            UiThread.Run(() => ShowDialog(hostApi, typed));
+
+        private static (DialogResult Result, string ClientId, bool ErrorShown) ShowDialog(IHostApiService hostApi, string typed)
         {
             using var dialog = new AccountCodeDialog(hostApi, NullLogger<MainForm>.Instance);
             var errorShown = false;
