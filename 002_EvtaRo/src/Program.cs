@@ -59,7 +59,7 @@ namespace EvtaRo
             }
         }
 
-        private static int FreeTcpPort()
+        internal static int FreeTcpPort()
         {
             var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             l.Start();

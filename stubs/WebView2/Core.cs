@@ -25,17 +25,14 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string userDataFolder)
+        private CoreWebView2Environment()
         {
-            UserDataFolder = userDataFolder;
         }
-
-        public string UserDataFolder { get; }
 
         public static Task<CoreWebView2Environment> CreateAsync(
             string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2ContextMenuItem CreateContextMenuItem(string label, Stream iconStream, CoreWebView2ContextMenuItemKind kind)
@@ -86,14 +83,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(ulong navigationId, string uri)
+        internal CoreWebView2NavigationStartingEventArgs(ulong navigationId)
         {
             NavigationId = navigationId;
-            Uri = uri;
         }
 
         public ulong NavigationId { get; }
-        public string Uri { get; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
@@ -112,12 +107,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2DownloadOperation
     {
-        internal CoreWebView2DownloadOperation(string uri)
-        {
-            Uri = uri;
-        }
-
-        public string Uri { get; }
         public string ResultFilePath { get; internal set; }
         public CoreWebView2DownloadState State { get; private set; }
         public event EventHandler<object> StateChanged;
@@ -195,17 +184,14 @@ namespace Microsoft.Web.WebView2.Core
         private readonly Action _changed;
         private ulong _lastNavigationId;
 
-        internal CoreWebView2(CoreWebView2Environment environment, Action changed)
+        internal CoreWebView2(Action changed)
         {
-            Environment = environment;
             _changed = changed;
         }
 
-        public CoreWebView2Environment Environment { get; }
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public string Source { get; private set; } = "about:blank";
         public string DocumentTitle { get; private set; } = string.Empty;
-        public IReadOnlyList<string> DocumentScripts => _documentScripts;
 
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
@@ -232,7 +218,7 @@ namespace Microsoft.Web.WebView2.Core
         public async void Navigate(string uri)
         {
             var navigationId = ++_lastNavigationId;
-            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(navigationId, uri));
+            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(navigationId));
             Source = uri;
             _changed();
             bool success;
@@ -323,7 +309,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             fileName = Path.GetFileName((fileName ?? Path.GetFileName(address.LocalPath)).Trim('"'));
             var downloads = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads");
-            var operation = new CoreWebView2DownloadOperation(address.AbsoluteUri);
+            var operation = new CoreWebView2DownloadOperation();
             var args = new CoreWebView2DownloadStartingEventArgs(operation, Path.Combine(downloads, fileName == string.Empty ? "download" : fileName));
             DownloadStarting?.Invoke(this, args);
             if (args.Cancel) return;

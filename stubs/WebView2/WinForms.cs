@@ -14,7 +14,7 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            CoreWebView2 ??= new CoreWebView2(environment, Invalidate);
+            CoreWebView2 ??= new CoreWebView2(Invalidate);
             return Task.CompletedTask;
         }
 

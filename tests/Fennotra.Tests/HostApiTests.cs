@@ -28,7 +28,7 @@ namespace Fennotra.Tests
 
         public HostApiTests()
         {
-            var port = FreePort();
+            var port = Program.FreeTcpPort();
             _server = new StandInServer(port, Path.Combine(AppContext.BaseDirectory, "clients.json"));
             _server.Start();
             _settings = Options.Create(new AppSettings
@@ -40,15 +40,6 @@ namespace Fennotra.Tests
         }
 
         public void Dispose() => _server.Dispose();
-
-        internal static int FreePort()
-        {
-            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         /// <summary>
         /// Shows the dialog, types the code and presses OK; an error label that shows is answered

@@ -15,5 +15,4 @@ public sealed record BrowserLaunchContext(
     string RuntimeFolder,
     string UserAgentPrefix,
     BrowserVirtualHostMapping? LocalContentMapping,
-    bool IsDebug,
-    int Port);
+    bool IsDebug);

@@ -30,8 +30,7 @@ public sealed class LaunchContextBuilder(
             RuntimeFolder: Path.Combine(AppContext.BaseDirectory, "WebView2Runtime"),
             UserAgentPrefix: $"FennotraBrowser/{environmentHelper.GetAssemblyVersion()} FennotraPort/{port}",
             LocalContentMapping: mapping,
-            IsDebug: Debugger.IsAttached,
-            Port: port));
+            IsDebug: Debugger.IsAttached));
     }
 
     /// <summary>
@@ -52,9 +51,10 @@ public sealed class LaunchContextBuilder(
 
         address = address.Trim();
         Uri.TryCreate(address, UriKind.Absolute, out var uri);
-        if (uri?.IsFile == true || IsFullPath(address))
+        var isFile = uri?.IsFile == true;
+        if (isFile || IsFullPath(address))
         {
-            var path = Path.GetFullPath(uri?.IsFile == true ? uri.LocalPath : address);
+            var path = Path.GetFullPath(isFile ? uri.LocalPath : address);
             var mapping = new BrowserVirtualHostMapping(LocalHostName, Path.GetDirectoryName(path));
             return ($"https://{LocalHostName}/{Uri.EscapeDataString(Path.GetFileName(path))}", mapping);
         }
