@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using EvtaRo;
+using EvtaRo.Helpers;
 using EvtaRo.Models;
 using EvtaRo.Services;
 using HostApiStandIn;
@@ -82,7 +83,7 @@ namespace Fennotra.Tests
         [Fact]
         public void ClientIdDialogChecksTheCodeWithTheHostApi()
         {
-            var hostApi = new HostApiService(_httpClientFactory, new TestEnvironment(), _settings);
+            var hostApi = new HostApiService(_httpClientFactory, new EnvironmentHelper(), _settings);
 
             Assert.Equal((DialogResult.OK, "FENNOTRA-DEMO", false), RunDialog(hostApi, "fennotra-demo"));
             Assert.Equal((DialogResult.Cancel, "WRONG", true), RunDialog(hostApi, "wrong"));
@@ -92,10 +93,29 @@ namespace Fennotra.Tests
         }
 
         [Fact]
+        public void StoredClientIdIsReadByTheNextStartAndNullDeletesIt()
+        {
+            const string key = "FennotraAccountCode";
+            var stored = new EnvironmentHelper().GetUserEnvironmentVariable(key);
+            try
+            {
+                new EnvironmentHelper().SetAccountCodeToUserEnvironmentVariable("FENNOTRA-DEMO");
+                Assert.Equal("FENNOTRA-DEMO", new EnvironmentHelper().GetAccountCodeFromEnvironmentVariable());
+
+                new EnvironmentHelper().SetUserEnvironmentVariable(key, null);
+                Assert.Null(new EnvironmentHelper().GetAccountCodeFromEnvironmentVariable());
+            }
+            finally
+            {
+                new EnvironmentHelper().SetUserEnvironmentVariable(key, stored);
+            }
+        }
+
+        [Fact]
         public async Task HostApiRefusesAWrongAccessToken()
         {
             _settings.Value.HostApiAccessToken = "wrong";
-            Assert.Null(await new HostApiService(_httpClientFactory, new TestEnvironment(), _settings).GetWebserverInfo("FENNOTRA-DEMO"));
+            Assert.Null(await new HostApiService(_httpClientFactory, new EnvironmentHelper(), _settings).GetWebserverInfo("FENNOTRA-DEMO"));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace Fennotra.Tests
 
         private static (ComponentService, BrowserRulesTests.FakeWindow, AwaitedRunner) Component()
         {
-            var environment = new TestEnvironment();
+            var environment = new EnvironmentHelper();
             var forms = new FormManagerService();
             var primary = new BrowserRulesTests.FakeWindow("Sales", "Home", true);
             forms.Register(primary);
@@ -47,7 +47,7 @@ namespace Fennotra.Tests
         [Fact]
         public void DownloadFolderFallsBackToTheProfile()
         {
-            var environment = new TestEnvironment();
+            var environment = new EnvironmentHelper();
             var folder = new DownloadFolderService(environment, new WinHelper()).GetDownloadFolder();
 
             Assert.Equal(Path.Combine(environment.GetUserProfileFolder(), "Downloads", "Fennotra Browser"), folder);

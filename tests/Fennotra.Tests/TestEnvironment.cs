@@ -5,8 +5,8 @@ using EvtaRo.Helpers;
 namespace Fennotra.Tests
 {
     /// <summary>
-    /// The program's environment with a command line and user variables of the test's own (Mono
-    /// keeps no per-user environment variables); everything else is the real EnvironmentHelper.
+    /// The program's environment with a command line and user variables of the test's own, so that
+    /// no test carries stored values to another; everything else is the real EnvironmentHelper.
     /// </summary>
     internal sealed class TestEnvironment(params string[] args) : IEnvironmentHelper
     {

@@ -19,8 +19,8 @@ using Xunit;
 namespace Fennotra.Tests
 {
     /// <summary>
-    /// The browser's web host as Program.CreateHostBuilder builds it, with the user environment
-    /// stood in for (Mono keeps no per-user variables).
+    /// The browser's web host as Program.CreateHostBuilder builds it, with user variables of the
+    /// test's own.
     /// </summary>
     public sealed class WebHostFixture : IDisposable
     {

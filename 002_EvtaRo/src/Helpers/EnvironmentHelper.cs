@@ -40,14 +40,31 @@ namespace EvtaRo.Helpers
         public string? GetMachineEnvironmentVariable(string key) =>
             System.Environment.GetEnvironmentVariable(key, System.EnvironmentVariableTarget.Machine);
 
-        public string? GetUserEnvironmentVariable(string key) =>
-            System.Environment.GetEnvironmentVariable(key, System.EnvironmentVariableTarget.User);
+        /// <summary>
+        /// Off Windows (Mono keeps no user variables) the user's variables are kept where Windows
+        /// keeps them: under HKEY_CURRENT_USER\Environment, in Mono's registry.
+        /// </summary>
+        private const string USER_ENVIRONMENT_KEY = @"HKEY_CURRENT_USER\Environment";
+
+        private static bool IsWindows => System.Environment.OSVersion.Platform == System.PlatformID.Win32NT;
+
+        public string? GetUserEnvironmentVariable(string key) => IsWindows ?
+            System.Environment.GetEnvironmentVariable(key, System.EnvironmentVariableTarget.User) :
+            Microsoft.Win32.Registry.GetValue(USER_ENVIRONMENT_KEY, key, null) as string;
 
         /// <summary>
         /// A null value deletes the user variable.
         /// </summary>
-        public void SetUserEnvironmentVariable(string key, string? value) =>
-            System.Environment.SetEnvironmentVariable(key, value, System.EnvironmentVariableTarget.User);
+        public void SetUserEnvironmentVariable(string key, string? value)
+        {
+            if (IsWindows)
+                System.Environment.SetEnvironmentVariable(key, value, System.EnvironmentVariableTarget.User);
+            else if (value is not null)
+                Microsoft.Win32.Registry.SetValue(USER_ENVIRONMENT_KEY, key, value);
+            else
+                using (var environment = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Environment", true))
+                    environment?.DeleteValue(key, false);
+        }
 
         public void ThreadSleep(int milliseconds) => Thread.Sleep(milliseconds);
 
