@@ -61,6 +61,8 @@ namespace Setup
             LegacyBrowserCleanup.Cleanup(targetFolder, Log);
             new UpdateUninstall("Fennotra Browser", targetFolder)
                 .UpdateVersion(Assembly.GetExecutingAssembly().GetName().Version.ToString());
+            new MakeAssociation().Apply(".FennotraApp", "Fennotra.App", "Fennotra app", Path.Combine(targetFolder, "EvtaRo.exe"),
+                (program, arguments, folder) => RunCommand(program, arguments, folder, true, true));
         }
 
         /// <summary>
