@@ -203,6 +203,17 @@ namespace EvtaRo
             errorLabel.Visible = false;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                var fonts = new[] { _titleLabel.Font, _textBox.Font, _submitButton.Font, _cancelButton.Font, errorLabel.Font };
+                dialogForm.Dispose();
+                foreach (var font in fonts) font.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         protected override bool RunDialog(IntPtr hwndOwner)
         {
             // hwndOwner is ignored; the form is TopMost and centred on screen instead of parented

@@ -48,6 +48,12 @@ namespace EvtaRo
         private readonly List<CoreWebView2ContextMenuItem> _contextMenuItems;
         private readonly Dictionary<CoreWebView2ContextMenuItem, EventHandler<object>> _contextMenuHandlers;
         private readonly List<Stream> _contextMenuIconStreams;
+        // Downloads of these types stay unopened in the download folder: the shell would run them as code.
+        private static readonly HashSet<string> ExecutableDownloadExtensions = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ".exe", ".com", ".scr", ".pif", ".cpl", ".msi", ".msp", ".msc", ".bat", ".cmd", ".ps1",
+            ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh", ".hta", ".jar", ".lnk", ".reg"
+        };
         private Icon _applicationIcon;
         private BrowserLaunchContext _launchContext;
         private CoreWebView2Environment _environment;
@@ -555,7 +561,7 @@ namespace EvtaRo
 
                 if (operation.State != CoreWebView2DownloadState.Completed)
                     return;
-                if (IsClosed) return;
+                if (IsClosed || ExecutableDownloadExtensions.Contains(Path.GetExtension(operation.ResultFilePath))) return;
                 try
                 {
                     Process.Start(new ProcessStartInfo(operation.ResultFilePath) { UseShellExecute = true });

@@ -38,8 +38,8 @@ namespace EvtaRo
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline
         public void Configure(IApplicationBuilder app, Microsoft.AspNetCore.Hosting.IHostingEnvironment env)
         {
-            // global cors policy
-            app.UseCors(x => x.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader());
+            // global cors policy: only pages from the address the browser was launched with
+            app.UseCors(x => x.SetIsOriginAllowed(origin => IsLaunchOrigin(app.ApplicationServices, origin)).AllowAnyMethod().AllowAnyHeader());
 
             // Configure endpoints for controllers
             app.UseMvc();
@@ -49,6 +49,19 @@ namespace EvtaRo
             {
                 app.UseSwagger();
                 app.UseSwaggerUI();
+            }
+        }
+
+        private static bool IsLaunchOrigin(IServiceProvider services, string origin)
+        {
+            try
+            {
+                var launchUrl = services.GetRequiredService<ILaunchContextBuilder>().BuildAsync(0).Result.Url;
+                return string.Equals(new Uri(launchUrl).GetLeftPart(UriPartial.Authority), origin, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (LaunchUrlValidationException)
+            {
+                return false;
             }
         }
     }

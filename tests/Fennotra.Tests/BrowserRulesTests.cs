@@ -47,6 +47,9 @@ namespace Fennotra.Tests
             Assert.Equal(new BrowserVirtualHostMapping("app.fennotra.local", folder), context.LocalContentMapping);
             Assert.Equal("Demo", context.AppName);
             Assert.True(context.Maximize);
+            var bare = Launch("--path=Demo.FennotraApp");
+            Assert.Equal("https://app.fennotra.local/index.html", bare.Url);
+            Assert.Equal(Environment.CurrentDirectory, bare.LocalContentMapping.FolderPath);
 
             var file = Launch("--url=" + new Uri(Path.Combine(folder, "my page.html")).AbsoluteUri);
             Assert.Equal("https://app.fennotra.local/my%20page.html", file.Url);

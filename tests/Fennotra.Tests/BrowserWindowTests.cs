@@ -93,10 +93,15 @@ namespace Fennotra.Tests
             File.WriteAllText(Path.Combine(_folder, name + ".pdf"), "report");
             var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "Fennotra Browser");
             var expected = new[] { name + ".pdf", name + "-1.pdf" }.Select(file => Path.Combine(downloads, file)).ToArray();
+            File.WriteAllText(Path.Combine(_folder, name + ".cmd"), "echo");
+            var script = Path.Combine(downloads, name + ".cmd");
             try
             {
                 RunBrowser(async (form, _) =>
                 {
+                    form.BrowserCore.Navigate($"https://app.fennotra.local/{name}.cmd");
+                    Assert.True(File.Exists(script));
+                    Assert.DoesNotContain("Could not open completed download", WebHostFixture.Logged);
                     form.BrowserCore.Navigate($"https://app.fennotra.local/{name}.pdf");
                     form.BrowserCore.Navigate($"https://app.fennotra.local/{name}.pdf");
                     await Until(() => expected.All(file => File.Exists(file) && File.ReadAllText(file) == "report"));
@@ -105,6 +110,7 @@ namespace Fennotra.Tests
             finally
             {
                 foreach (var file in expected) File.Delete(file);
+                File.Delete(script);
             }
         }
 

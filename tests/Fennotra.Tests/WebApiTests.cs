@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace Fennotra.Tests
@@ -28,6 +30,21 @@ namespace Fennotra.Tests
 
         private static TestEnvironment _startupEnvironment;
 
+        /// <summary>
+        /// Every message the hosts log, so a test can tell what the program tried.
+        /// </summary>
+        internal static readonly ConcurrentQueue<string> Logged = new();
+
+        private sealed class RecordingLogger : ILoggerProvider, ILogger
+        {
+            public ILogger CreateLogger(string categoryName) => this;
+            public IDisposable BeginScope<TState>(TState state) => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter) =>
+                Logged.Enqueue(formatter(state, exception));
+            public void Dispose() { }
+        }
+
         private sealed class TestStartup(IConfiguration configuration)
         {
             private readonly Startup _startup = new(configuration);
@@ -36,6 +53,7 @@ namespace Fennotra.Tests
             {
                 _startup.ConfigureServices(services);
                 services.AddSingleton<IEnvironmentHelper>(_startupEnvironment);
+                services.AddSingleton<ILoggerProvider, RecordingLogger>();
             }
 
             public void Configure(IApplicationBuilder app, IHostingEnvironment env) => _startup.Configure(app, env);
@@ -81,6 +99,15 @@ namespace Fennotra.Tests
                 ? fixture.Client.GetAsync(path).Result
                 : fixture.Client.PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
             return (response.StatusCode, response.Content.ReadAsStringAsync().Result);
+        }
+
+        private string AllowedOrigin(string path, string origin)
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Options, path);
+            request.Headers.Add("Origin", origin);
+            request.Headers.Add("Access-Control-Request-Method", "GET");
+            using var response = fixture.Client.SendAsync(request).Result;
+            return response.Headers.TryGetValues("Access-Control-Allow-Origin", out var values) ? values.Single() : null;
         }
 
         private static string Json(string text) => Newtonsoft.Json.JsonConvert.ToString(text);
@@ -164,6 +191,8 @@ namespace Fennotra.Tests
             Assert.Equal((HttpStatusCode.OK, "true"), Send("session/setidtoken", $"{{\"idToken\":\"{token}\",\"refreshToken\":\"r\"}}"));
             Assert.Equal("r", WebHostFixture.Environment.Variables["FennotraRefreshToken"]);
             Assert.Equal((HttpStatusCode.OK, token), Send("session/idtoken"));
+            Assert.Equal("https://www.app-home.example", AllowedOrigin("session/idtoken", "https://www.app-home.example"));
+            Assert.Null(AllowedOrigin("session/idtoken", "https://other.example"));
             AssertMissing("session/setidtoken", "{\"refreshToken\":\"r\"}", "IdToken parameter is missing");
         }
     }

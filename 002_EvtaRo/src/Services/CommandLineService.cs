@@ -79,7 +79,7 @@ namespace EvtaRo.Services
             {
                 var normalizedPath = StartArgDic[StartArgs.PATH].Replace("\\", "/");
                 var lastIndex = normalizedPath.LastIndexOf("/");
-                var base_url = normalizedPath.Substring(0, lastIndex);
+                var base_url = lastIndex < 0 ? Path.GetDirectoryName(Path.GetFullPath(normalizedPath)) : normalizedPath.Substring(0, lastIndex);
                 StartArgDic[StartArgs.URL] = base_url + "/index.html";
                 StartArgDic[StartArgs.APP] = Path.GetFileNameWithoutExtension(StartArgDic[StartArgs.PATH]);
             }
