@@ -52,12 +52,12 @@ namespace Setup
 
             if (hKey != null)
             {
-                RegistryKey key = hKey.OpenSubKey(UNINSTALL_KEY);
+                using RegistryKey key = hKey.OpenSubKey(UNINSTALL_KEY);
                 if (key != null)
                 {
                     foreach (string subKeyName in key.GetSubKeyNames())
                     {
-                        RegistryKey subkey = hKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + subKeyName);
+                        using RegistryKey subkey = hKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + subKeyName);
                         if (subkey != null)
                         {
                             var displayNameValue = subkey.GetValue(DISPLAY_NAME, "");
@@ -103,6 +103,7 @@ namespace Setup
                 uninstallKey.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 uninstallKey.SetValue("EstimatedSize", folderSize, RegistryValueKind.DWord);
             }
+            uninstallKey.Dispose();
 
             // Per-user entries with the same name are removed so the product shows only once, from
             // the machine-wide key.

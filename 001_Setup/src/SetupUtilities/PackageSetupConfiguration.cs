@@ -17,6 +17,7 @@ namespace SetupUtilities
 
             return actionStep != null && 
                    Preinstaller != null && 
+                   actionStep.Preinstaller != null &&
                    Preinstaller.SequenceEqual(actionStep.Preinstaller);
         }
 
