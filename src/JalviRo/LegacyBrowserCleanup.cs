@@ -35,9 +35,9 @@ namespace JalviRo
 
             StopManagedChrome(installationFolder, log);
 
-            foreach (var familyName in LegacyDirectories)
+            foreach (var directoryName in LegacyDirectories)
             {
-                DeleteDirectory(Path.Combine(installationFolder, familyName), log);
+                DeleteDirectory(Path.Combine(installationFolder, directoryName), log);
             }
 
             DeleteFile(Path.Combine(installationFolder, "0.7z"), log);

@@ -13,12 +13,12 @@ namespace SetupUtilities
         /// </summary>
         public override bool Equals(object obj)
         {
-            var actionStep = obj as PackageSetupConfiguration;
+            var configuration = obj as PackageSetupConfiguration;
 
-            return actionStep != null && 
+            return configuration != null && 
                    Preinstaller != null && 
-                   actionStep.Preinstaller != null &&
-                   Preinstaller.SequenceEqual(actionStep.Preinstaller);
+                   configuration.Preinstaller != null &&
+                   Preinstaller.SequenceEqual(configuration.Preinstaller);
         }
 
         /// <summary>

@@ -6,18 +6,18 @@ using System.Windows.Forms;
 namespace Setup
 {
     /// <summary>
-    /// Interaction logic for UserControl2.xaml
+    /// Interaction logic for InstallFolderChooser.xaml
     /// </summary>
-    public partial class UserControl2 : System.Windows.Controls.UserControl
+    public partial class InstallFolderChooser : System.Windows.Controls.UserControl
     {
         /// <summary>
         /// Defaults the install path to a folder under Program Files for the process bitness.
         /// </summary>
-        public UserControl2() 
+        public InstallFolderChooser() 
         {
             InitializeComponent();
-            var pfDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            txtFPath.Text = pfDir + @"\Fennotra Software Applications\Fennotra Browser";
+            var programFilesFolder = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            txtFolderPath.Text = programFilesFolder + @"\Fennotra Software Applications\Fennotra Browser";
         }
 
         /// <summary>
@@ -28,10 +28,10 @@ namespace Setup
         {
             using (var dialog = new FolderBrowserDialog())
             {
-                dialog.SelectedPath = txtFPath.Text;
+                dialog.SelectedPath = txtFolderPath.Text;
                 dialog.RootFolder = Environment.SpecialFolder.ProgramFiles;
                 dialog.ShowDialog();
-                txtFPath.Text = dialog.SelectedPath;
+                txtFolderPath.Text = dialog.SelectedPath;
             }
         }
 
@@ -40,7 +40,7 @@ namespace Setup
         /// </summary>
         public string GetInstallationFolder()
         {
-            return txtFPath.Text;
+            return txtFolderPath.Text;
         }
     }
 }

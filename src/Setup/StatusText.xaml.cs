@@ -3,14 +3,14 @@ using System.Windows.Controls;
 namespace Setup
 {
     /// <summary>
-    /// Interaction logic for UserControl1.xaml
+    /// Interaction logic for StatusText.xaml
     /// </summary>
-    public partial class UserControl1 : UserControl
+    public partial class StatusText : UserControl
     {
         /// <summary>
         /// Host for a single text label.
         /// </summary>
-        public UserControl1()
+        public StatusText()
         {
             InitializeComponent();
         }
