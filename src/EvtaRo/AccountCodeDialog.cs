@@ -102,17 +102,17 @@ namespace EvtaRo
 
             // Right-to-left flow with Cancel added first puts Cancel at the far right and OK to
             // its left.
-            var buttonsTableLayoutPanel = new FlowLayoutPanel
+            var buttonsFlowLayoutPanel = new FlowLayoutPanel
             {
                 FlowDirection = FlowDirection.RightToLeft,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
                 WrapContents = false
             };
-            buttonsTableLayoutPanel.Controls.Add(_cancelButton);
-            buttonsTableLayoutPanel.Controls.Add(_submitButton);
+            buttonsFlowLayoutPanel.Controls.Add(_cancelButton);
+            buttonsFlowLayoutPanel.Controls.Add(_submitButton);
 
-            buttonTableLayoutPanel.Controls.Add(buttonsTableLayoutPanel, 1, 0);
+            buttonTableLayoutPanel.Controls.Add(buttonsFlowLayoutPanel, 1, 0);
             buttonTableLayoutPanel.Dock = DockStyle.Fill;
             buttonTableLayoutPanel.AutoSize = true;
             buttonTableLayoutPanel.AutoSizeMode = AutoSizeMode.GrowAndShrink;

@@ -73,7 +73,7 @@ namespace EvtaRo.Helpers
         /// <summary>
         /// Returns the same folder as GetUserProfileFolder.
         /// </summary>
-        public string GetUerProfileFolderPath() =>
+        public string GetUserProfileFolderPath() =>
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
     }
 }

@@ -4,7 +4,7 @@ namespace EvtaRo.Helpers
 {
     public class WinHelper : IWinHelper
     {
-        private const int SW_SHOWNORMAL = 1;
+        public const int SW_SHOWNORMAL = 1;
         private const int MouseSampleMilliseconds = 100;
 
         [StructLayout(LayoutKind.Sequential)]

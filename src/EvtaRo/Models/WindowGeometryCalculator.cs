@@ -63,7 +63,7 @@ public static class WindowGeometryCalculator
         if (contentDip <= 0) return ceiling;
         // Combine content and non-client padding in the same native pixel pass,
         // then apply the shared min/max clamp to the requested outer size.
-        var outer = Scale(contentDip, dpi) + Math.Max(0, (long)padding);
+        var outer = Scale(contentDip, dpi) + Math.Max(0, padding);
         // Example: 400 DIP at 144 DPI is 600 px; with 16 px padding and 1000 px available the
         // result is 616.
         return (int)Math.Clamp(outer, ceiling, available);

@@ -18,10 +18,10 @@ namespace EvtaRo.Services
             StartArgDic = Enum.GetValues(typeof(StartArgs))
                               .Cast<StartArgs>()
                               .ToDictionary(arg => arg, _ => (string)null);
-            InitCommandLinePrms();
+            InitCommandLineParams();
         }
 
-        private void InitCommandLinePrms()
+        private void InitCommandLineParams()
         {
             string[] args = _environmentHelper.GetCommandLineArgs();
             LogCommandLineArgs(args);
@@ -79,8 +79,8 @@ namespace EvtaRo.Services
             {
                 var normalizedPath = StartArgDic[StartArgs.PATH].Replace("\\", "/");
                 var lastIndex = normalizedPath.LastIndexOf("/");
-                var base_url = lastIndex < 0 ? Path.GetDirectoryName(Path.GetFullPath(normalizedPath)) : normalizedPath.Substring(0, lastIndex);
-                StartArgDic[StartArgs.URL] = base_url + "/index.html";
+                var baseUrl = lastIndex < 0 ? Path.GetDirectoryName(Path.GetFullPath(normalizedPath)) : normalizedPath.Substring(0, lastIndex);
+                StartArgDic[StartArgs.URL] = baseUrl + "/index.html";
                 StartArgDic[StartArgs.APP] = Path.GetFileNameWithoutExtension(StartArgDic[StartArgs.PATH]);
             }
         }

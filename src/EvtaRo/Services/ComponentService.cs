@@ -47,8 +47,7 @@ namespace EvtaRo.Services
 
         public bool SetWndSize(SetWindowSizeRequestDto data)
         {
-            long? temp = data.Hwnd ?? throw new InvalidOperationException("Hwnd parameter is missing");
-            var hWnd = (IntPtr)temp;
+            var hWnd = (IntPtr)(data.Hwnd ?? throw new InvalidOperationException("Hwnd parameter is missing"));
             int width = data.Width ?? throw new InvalidOperationException("Width parameter is missing");
             int height = data.Height ?? throw new InvalidOperationException("Height parameter is missing");
             _backgroundTaskRunner.Run(() => _winHelper.ResizeWindow(hWnd, width, height));
@@ -74,15 +73,15 @@ namespace EvtaRo.Services
 
         public void ActionShowDownloads()
         {
-            string? jbDownloadFolder = _downloadFolderService.GetDownloadFolder();
+            string? downloadFolder = _downloadFolderService.GetDownloadFolder();
             _formManagerService.ShowProgress(true);
             try
             {
-                IntPtr hFrWnd = _winHelper.GetForegroundWindow();
+                IntPtr hForegroundWnd = _winHelper.GetForegroundWindow();
                 _backgroundTaskRunner.Run(() =>
                 {
                     _winHelper.WaitForStopMouseActivity();
-                    _winHelper.ShellExecute(hFrWnd, jbDownloadFolder);
+                    _winHelper.ShellExecute(hForegroundWnd, downloadFolder);
                 });
             }
             catch (Exception ex)
@@ -104,27 +103,27 @@ namespace EvtaRo.Services
                 _formManagerService.ShowProgress(true);
                 try
                 {
-                    IntPtr hFrWnd = _winHelper.GetForegroundWindow();
+                    IntPtr hForegroundWnd = _winHelper.GetForegroundWindow();
                     int uFlags = SWP.SWP_NOSIZE | SWP.SWP_NOMOVE | SWP.SWP_SHOWWINDOW;
                     string title = "    Fennotra PDF Creator - " + _environmentHelper.GetUsername();
-                    IntPtr tWnd = _winHelper.FindWindow(null, title);
+                    IntPtr hPdfCreatorWnd = _winHelper.FindWindow(null, title);
 
-                    if (tWnd == IntPtr.Zero)
+                    if (hPdfCreatorWnd == IntPtr.Zero)
                     {
                         _winHelper.WaitForStopMouseActivity();
-                        _winHelper.ShellExecute(hFrWnd, editorPathAndExe);
+                        _winHelper.ShellExecute(hForegroundWnd, editorPathAndExe);
                     }
 
                     for (int i = 0; i < 64; i++)
                     {
                         _environmentHelper.ThreadSleep(64);
-                        tWnd = _winHelper.FindWindow(null, title);
-                        if (tWnd != IntPtr.Zero)
+                        hPdfCreatorWnd = _winHelper.FindWindow(null, title);
+                        if (hPdfCreatorWnd != IntPtr.Zero)
                         {
                             _environmentHelper.ThreadSleep(128);
-                            _winHelper.ShowWindow(tWnd, 1);
-                            _winHelper.SetForegroundWindow(tWnd);
-                            _winHelper.SetWindowPos(hFrWnd, tWnd, 0, 0, 0, 0, uFlags);
+                            _winHelper.ShowWindow(hPdfCreatorWnd, WinHelper.SW_SHOWNORMAL);
+                            _winHelper.SetForegroundWindow(hPdfCreatorWnd);
+                            _winHelper.SetWindowPos(hForegroundWnd, hPdfCreatorWnd, 0, 0, 0, 0, uFlags);
                             break;
                         }
                     }

@@ -13,17 +13,14 @@ public class FileSystemService(
     {
         var folder = data.Folder ?? throw new InvalidOperationException("Folder parameter is missing");
 
-        var files = fileSystemHelper.GetDirectoryFiles(folder);
-
-        return [.. files];
+        return [.. fileSystemHelper.GetDirectoryFiles(folder)];
     }
 
     public bool FileExists(FileRequestDto data)
     {
         var file = data.File ?? throw new InvalidOperationException();
 
-        var exists = fileSystemHelper.FileExists(file);
-        return exists;
+        return fileSystemHelper.FileExists(file);
     }
 
     public bool CopyFile(CopyMoveFileRequestDto data)
@@ -115,9 +112,7 @@ public class FileSystemService(
         try
         {
             winHelper.WaitForStopMouseActivity();
-            var retCode = winHelper.ShellExecute(file);
-
-            retVal = retCode > 32;
+            retVal = winHelper.ShellExecute(file) > 32;
         }
         catch (Exception e)
         {
@@ -198,9 +193,7 @@ public class FileSystemService(
         var filter = data.Filter ?? string.Empty;
         var filterIndex = data.FilterIndex ?? 0;
 
-        var files = formManagerService.SelectFilesOrFolder(operation, title, folderPath, filter, filterIndex);
-
-        return [.. files];
+        return [.. formManagerService.SelectFilesOrFolder(operation, title, folderPath, filter, filterIndex)];
     }
 
     public bool CreateFolder(FolderRequestDto data)
@@ -209,8 +202,6 @@ public class FileSystemService(
 
         fileSystemHelper.CreateDirectory(folder);
 
-        var exists = fileSystemHelper.DirectoryExists(folder);
-
-        return exists;
+        return fileSystemHelper.DirectoryExists(folder);
     }
 }

@@ -41,13 +41,11 @@ public class HostApiService(
             return null;
         }
 
-        var str1 = await response.Content.ReadAsStringAsync();
+        var responseJson = await response.Content.ReadAsStringAsync();
 
-        var str2 = JsonConvert.DeserializeObject<string>(str1);
+        var webServerInfoJson = JsonConvert.DeserializeObject<string>(responseJson);
 
-        var obj = JsonConvert.DeserializeObject<WebServerInfo>(str2!);
-
-        return obj;
+        return JsonConvert.DeserializeObject<WebServerInfo>(webServerInfoJson!);
     }
 
 }

@@ -29,11 +29,9 @@ public class IdentityProviderService(
             return false;
         }
 
-        var str = await response.Content.ReadAsStringAsync();
+        var json = await response.Content.ReadAsStringAsync();
 
-        var res = JsonConvert.DeserializeObject<bool>(str);
-
-        return res;
+        return JsonConvert.DeserializeObject<bool>(json);
     }
 
     public async Task<TokenExchangeResponse?> ExchangeIdToken(string accountCode, string idToken)
@@ -55,11 +53,9 @@ public class IdentityProviderService(
             return null;
         }
 
-        var str = await response.Content.ReadAsStringAsync();
+        var json = await response.Content.ReadAsStringAsync();
 
-        var res = JsonConvert.DeserializeObject<TokenExchangeResponse>(str);
-
-        return res;
+        return JsonConvert.DeserializeObject<TokenExchangeResponse>(json);
     }
 
     public async Task<TokenRefreshResponse?> RefreshTokens(string accountCode, string refreshToken)
@@ -92,10 +88,8 @@ public class IdentityProviderService(
             throw new Exception(err);
         }
 
-        var str = await response.Content.ReadAsStringAsync();
+        var json = await response.Content.ReadAsStringAsync();
 
-        var res = JsonConvert.DeserializeObject<TokenRefreshResponse>(str);
-
-        return res;
+        return JsonConvert.DeserializeObject<TokenRefreshResponse>(json);
     }
 }

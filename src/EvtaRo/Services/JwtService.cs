@@ -20,9 +20,7 @@ public class JwtService(
 
         var idToken = environmentHelper.GetUserEnvironmentVariable(tokenKey);
 
-        var token = await ValidateToken(idToken);
-
-        return token;
+        return await ValidateToken(idToken);
     }
 
     private async Task<string?> ValidateToken(string? idToken)
@@ -74,9 +72,7 @@ public class JwtService(
     {
         try
         {
-            var refreshResult = await identityProviderService.RefreshTokens(accountCode, refreshToken);
-
-            return refreshResult;
+            return await identityProviderService.RefreshTokens(accountCode, refreshToken);
         }
         catch (Exception ex)
         {
