@@ -57,13 +57,13 @@ namespace Setup
                 {
                     foreach (string subKeyName in key.GetSubKeyNames())
                     {
-                        using RegistryKey subkey = hKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + subKeyName);
+                        using RegistryKey subkey = hKey.OpenSubKey(UNINSTALL_KEY + @"\" + subKeyName);
                         if (subkey != null)
                         {
                             var displayNameValue = subkey.GetValue(DISPLAY_NAME, "");
                             if (displayNameValue.ToString() == _displayName)
                             {
-                                keysToDelete.Add(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + subKeyName);
+                                keysToDelete.Add(UNINSTALL_KEY + @"\" + subKeyName);
                             }
                         }
                     }
@@ -82,7 +82,7 @@ namespace Setup
             var dirInfo = new DirectoryInfo(_appDir);
             var folderSize = DirSize(dirInfo) / 1024;
 
-            string registryKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + _displayName;
+            string registryKey = UNINSTALL_KEY + @"\" + _displayName;
             RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(registryKey,true);
             if (uninstallKey == null)
             {
